@@ -1,0 +1,5 @@
+using UnityEngine;
+
+
+[System.Serializable]
+public enum PlayerType { Master, Client }
