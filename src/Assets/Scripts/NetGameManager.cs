@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Mirror;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Networking;
 
 public class NetGameManager : NetworkBehaviour
 {

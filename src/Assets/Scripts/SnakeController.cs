@@ -64,7 +64,7 @@ public class SnakeController : NetworkBehaviour
         
         if (isLocalPlayer)
         {
-            playerType = GameData.isMaster ? PlayerType.Host : PlayerType.Opponent;
+            playerType = GameData.isMaster ? PlayerType.Master : PlayerType.Client;
         }
     }
     
@@ -83,7 +83,7 @@ public class SnakeController : NetworkBehaviour
                 startOffset.y += 10;
             }
             this.userId = userId;
-            playerType = GameData.betData.owner_id == userId ? PlayerType.Host : PlayerType.Opponent;
+            playerType = GameData.betData.owner_id == userId ? PlayerType.Master : PlayerType.Client;
         }
     }
     
@@ -420,9 +420,6 @@ public class SnakeController : NetworkBehaviour
     
     StatePayload Move(InputPayload input)
     {
-        Vector2[] positions = new Vector2[snakePieces.Count];
-        Vector2[] directions = new Vector2[snakePieces.Count];
-
         if (moveTimer > 0)
         {
             moveTimer -= Time.deltaTime;
@@ -491,6 +488,8 @@ public class SnakeController : NetworkBehaviour
             }
         }
         
+        Vector2[] positions = new Vector2[snakePieces.Count];
+        Vector2[] directions = new Vector2[snakePieces.Count];
         for (int i = 0; i < snakePieces.Count; i++)
         {
             positions[i] = snakePieces[i].transform.position;
@@ -516,7 +515,7 @@ public class SnakeController : NetworkBehaviour
             {
                 Debug.Log("Crashed into " + hit.name, this.gameObject);
                 isDead = true;
-                NetGameManager.instance.GameOver(playerType == PlayerType.Host ? PlayerType.Opponent : PlayerType.Host);
+                NetGameManager.instance.GameOver(playerType == PlayerType.Master ? PlayerType.Client : PlayerType.Master);
                 SFXManager.instance.PlayDeath();
             }
             
