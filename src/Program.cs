@@ -4,9 +4,7 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 
-// The host's part: what Unity's scene and its NetworkManager would do.
-//   server BET_JSON GAME_ADDRESS dev|prod [PORT]
-//   client USER_ID master|joiner [HOST] [PORT]
+// The host's part, what Unity's scene and its NetworkManager would do; the README shows its arguments
 public static class Program
 {
     public static void Main(string[] args)
@@ -68,10 +66,7 @@ public static class Program
     {
         GameObject prefab = new GameObject(name, true);
         prefab.AddComponent<NetworkIdentity>().assetId = name;
-        foreach (Type component in components)
-        {
-            prefab.AddComponent(component);
-        }
+        foreach (Type component in components) prefab.AddComponent(component);
         network.spawnPrefabs.Add(prefab);
         return prefab;
     }

@@ -69,10 +69,7 @@ public static class NetworkServer
         NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
         identity.owner = owner;
         NetworkIdentity.spawned[identity.netId = ++NetworkIdentity.lastId] = identity;
-        foreach (Connection connection in connections)
-        {
-            SendSpawn(identity, connection);
-        }
+        foreach (Connection connection in connections) SendSpawn(identity, connection);
     }
 
     public static void Destroy(GameObject obj)
@@ -91,10 +88,7 @@ public static class NetworkServer
         {
             connection.Send(new Message { kind = "spawn", id = identity.netId, name = identity.assetId, args = new object[] { identity.transform.position, identity.owner == connection } });
         }
-        foreach (Message message in SyncVars(identity, false))
-        {
-            connection.Send(message);
-        }
+        foreach (Message message in SyncVars(identity, false)) connection.Send(message);
     }
 
     // The [SyncVar] fields of an object, or only those changed since they were last sent
@@ -115,6 +109,7 @@ public static class NetworkServer
     }
 }
 
+// One message: what it is, the object's netId, the component's index, the method or field, the arguments
 public class Message
 {
     public string kind;
@@ -126,10 +121,12 @@ public class Message
 
 public class Connection
 {
+    // What each connection's thread has read, handed on by the NetworkManager each frame
+    internal static readonly ConcurrentQueue<(Connection, Message)> inbox = new();
     internal static readonly JsonSerializerOptions json = new() { IncludeFields = true, IgnoreReadOnlyProperties = true, Converters = { new IdentityConverter() } };
     readonly StreamWriter writer;
 
-    public Connection(TcpClient tcp, ConcurrentQueue<(Connection, Message)> inbox)
+    public Connection(TcpClient tcp)
     {
         tcp.NoDelay = true;
         writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true };
@@ -139,10 +136,7 @@ public class Connection
         {
             try
             {
-                for (string line; (line = reader.ReadLine()) != null;)
-                {
-                    inbox.Enqueue((this, JsonSerializer.Deserialize<Message>(line, json)));
-                }
+                for (string line; (line = reader.ReadLine()) != null;) inbox.Enqueue((this, JsonSerializer.Deserialize<Message>(line, json)));
             }
             catch (IOException)
             {
@@ -175,8 +169,6 @@ public class NetworkManager : MonoBehaviour
 {
     public GameObject playerPrefab;
     public List<GameObject> spawnPrefabs = new();
-    static readonly ConcurrentQueue<(Connection, Message)> inbox = new();
-
     public void StartServer(int port)
     {
         RegisterSceneObjects();
@@ -184,16 +176,17 @@ public class NetworkManager : MonoBehaviour
         NetworkServer.connections.Clear();
         TcpListener listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
+        Debug.Log("Server listening on port " + port);
         new Thread(() =>
         {
-            while (true) new Connection(listener.AcceptTcpClient(), inbox);
+            while (true) new Connection(listener.AcceptTcpClient());
         }) { IsBackground = true }.Start();
     }
 
     public void StartClient(string host, int port)
     {
         RegisterSceneObjects();
-        NetworkClient.connection = new Connection(new TcpClient(host, port), inbox);
+        NetworkClient.connection = new Connection(new TcpClient(host, port));
     }
 
     // Scene objects get the same ids in every process, as each builds the same scene
@@ -208,17 +201,11 @@ public class NetworkManager : MonoBehaviour
 
     void Update()
     {
-        while (inbox.TryDequeue(out (Connection connection, Message message) item))
-        {
-            Handle(item.connection, item.message);
-        }
+        while (Connection.inbox.TryDequeue(out (Connection connection, Message message) item)) Handle(item.connection, item.message);
         if (!NetworkServer.active) return;
         foreach (NetworkIdentity identity in NetworkIdentity.spawned.Values.ToArray())
         {
-            foreach (Message message in NetworkServer.SyncVars(identity, true))
-            {
-                NetworkServer.SendToAll(message);
-            }
+            foreach (Message message in NetworkServer.SyncVars(identity, true)) NetworkServer.SendToAll(message);
         }
     }
 
@@ -229,10 +216,7 @@ public class NetworkManager : MonoBehaviour
         switch (message.kind)
         {
             case "connect" when NetworkServer.active:
-                foreach (NetworkIdentity existing in NetworkIdentity.spawned.Values)
-                {
-                    NetworkServer.SendSpawn(existing, connection);
-                }
+                foreach (NetworkIdentity existing in NetworkIdentity.spawned.Values) NetworkServer.SendSpawn(existing, connection);
                 NetworkServer.connections.Add(connection);
                 NetworkServer.Spawn(Instantiate(playerPrefab, Vector3.zero, Quaternion.identity), connection);
                 break;

@@ -38,10 +38,7 @@ public class Object
             copy.gameObject = clone;
             clone.components.Add(copy);
         }
-        foreach (Component component in clone.components.ToArray())
-        {
-            PlayerLoop.Send(component, "Awake");
-        }
+        foreach (Component component in clone.components.ToArray()) PlayerLoop.Send(component, "Awake");
         return clone;
     }
 
@@ -49,10 +46,7 @@ public class Object
     {
         if (!GameObject.scene.Remove(obj)) return;
         obj.destroyed = true;
-        foreach (Component component in obj.components)
-        {
-            PlayerLoop.Send(component, "OnDestroy");
-        }
+        foreach (Component component in obj.components) PlayerLoop.Send(component, "OnDestroy");
     }
 
     public static T[] FindObjectsOfType<T>() => GameObject.scene.Where(o => o.activeSelf).SelectMany(o => o.components.OfType<T>()).ToArray();
@@ -151,10 +145,7 @@ public static class PlayerLoop
         }
         foreach (string message in new[] { "FixedUpdate", "Update" })
         {
-            foreach (MonoBehaviour behaviour in behaviours.Where(b => !b.gameObject.destroyed))
-            {
-                Send(behaviour, message);
-            }
+            foreach (MonoBehaviour behaviour in behaviours.Where(b => !b.gameObject.destroyed)) Send(behaviour, message);
         }
         foreach (Routine routine in routines.ToArray())
         {
@@ -232,7 +223,8 @@ public static class Debug
     public static void Log(object message, Object context = null) { Console.WriteLine(message); }
 }
 
-public enum KeyCode { None, UpArrow, DownArrow, RightArrow, LeftArrow }
+// The console's own key numbers
+public enum KeyCode { None, LeftArrow = ConsoleKey.LeftArrow, UpArrow, RightArrow, DownArrow }
 
 public static class Input
 {
@@ -262,20 +254,13 @@ public static class Input
             // Piped input: the terminal's arrow sequences ESC [ A, B, C, D
             for (int c; (c = Console.In.Read()) >= 0;)
             {
-                if (c >= 'A' && c <= 'D') pressed.Enqueue((KeyCode)(c - 'A' + 1));
+                if (c >= 'A' && c <= 'D') pressed.Enqueue(new[] { KeyCode.UpArrow, KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.LeftArrow }[c - 'A']);
             }
             return;
         }
         while (true)
         {
-            pressed.Enqueue(Console.ReadKey(true).Key switch
-            {
-                ConsoleKey.UpArrow => KeyCode.UpArrow,
-                ConsoleKey.DownArrow => KeyCode.DownArrow,
-                ConsoleKey.RightArrow => KeyCode.RightArrow,
-                ConsoleKey.LeftArrow => KeyCode.LeftArrow,
-                _ => KeyCode.None
-            });
+            pressed.Enqueue((KeyCode)Console.ReadKey(true).Key);
         }
     }
 }

@@ -16,12 +16,15 @@ while (true)
     var query = context.Request.QueryString;
     string missing = parameters.FirstOrDefault(p => query[p] == null);
     int status = context.Request.Url.AbsolutePath != "/finalize" ? 404 : missing != null ? 400 : 200;
-    string answer = status == 404 ? "no such path"
-        : status == 400 ? "missing parameter " + missing
-        : $"game {query["game_id"]} at {query["gameAddress"]}: {query["winnerUsername"]} ({query["winnerPublicKey"]}) wins {query["wager"]} units of 1e-8 from {query["loserUsername"]}; "
-            + $"scores {query["masterId"]} {query["masterScore"]}, {query["clientId"]} {query["clientScore"]}";
+    string answer = status switch
+    {
+        404 => "no such path",
+        400 => "missing parameter " + missing,
+        _ => $"game {query["game_id"]} at {query["gameAddress"]}: {query["winnerUsername"]} ({query["winnerPublicKey"]}) wins {query["wager"]} units of 1e-8 "
+            + $"from {query["loserUsername"]}; scores {query["masterId"]} {query["masterScore"]}, {query["clientId"]} {query["clientScore"]}"
+    };
     context.Response.StatusCode = status;
-    Console.WriteLine(context.Response.StatusCode + " " + answer);
+    Console.WriteLine(status + " " + answer);
     using (StreamWriter writer = new StreamWriter(context.Response.OutputStream))
     {
         writer.Write(answer);

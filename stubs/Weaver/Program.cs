@@ -14,10 +14,10 @@ foreach (MethodDefinition method in module.Types.SelectMany(t => t.Methods))
 
     TypeReference behaviour = new TypeReference("Mirror", "NetworkBehaviour", module, attribute.AttributeType.Scope);
     MethodReference callRemote = new MethodReference("CallRemote", module.TypeSystem.Boolean, behaviour);
-    callRemote.Parameters.Add(new ParameterDefinition(behaviour));
-    callRemote.Parameters.Add(new ParameterDefinition(module.TypeSystem.Boolean));
-    callRemote.Parameters.Add(new ParameterDefinition(module.TypeSystem.String));
-    callRemote.Parameters.Add(new ParameterDefinition(new ArrayType(module.TypeSystem.Object)));
+    foreach (TypeReference type in new[] { behaviour, module.TypeSystem.Boolean, module.TypeSystem.String, new ArrayType(module.TypeSystem.Object) })
+    {
+        callRemote.Parameters.Add(new ParameterDefinition(type));
+    }
 
     ILProcessor il = method.Body.GetILProcessor();
     Instruction body = method.Body.Instructions[0];
