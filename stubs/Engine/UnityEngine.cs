@@ -180,7 +180,7 @@ public static class PlayerLoop
             Console.WriteLine(e);
             return false;
         }
-        routine.until = Time.time + (routine.body.Current as WaitForSeconds)?.seconds ?? 0;
+        routine.until = Time.time + ((routine.body.Current as WaitForSeconds)?.seconds ?? 0);
         return true;
     }
 
