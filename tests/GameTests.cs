@@ -152,7 +152,8 @@ public class GameTests : IDisposable
         Step(1.1f);
         Assert.True(Has(output, "Status: Opponent abandoned the game\nStatus: Player 2 wins!"));
 
-        Until(() => Has(output, "Processed game, quitting in 10 seconds..."));
+        Until(() => Has(output, "quitting in 10 seconds..."));
+        Assert.True(Has(output, answer == HttpStatusCode.OK ? "Processed game" : "Finalizing failed: 500"));
         Assert.Equal("GAMEADDR JOINERKEY bob alice 50000000 7", string.Join(" ", new[] { "gameAddress", "winnerPublicKey", "winnerUsername", "loserUsername", "wager", "game_id" }.Select(p => finalized[p])));
         Step(9.9f);
         Assert.True(Application.isPlaying);
@@ -183,18 +184,32 @@ public class GameTests : IDisposable
         Steer(alice, Vector2.right, 0.1f);
         Steer(alice, -Vector2.right, 0.3f);
         Assert.Equal(new Vector2(12, 0), Pieces(alice)[0]);
+
+        // The host's own snake, steered on the server
+        alice.netIdentity.isLocalPlayer = true;
+        Step(0.25f);
+        Assert.True(Pieces(alice)[0].y > 0);
     }
 
     [Fact]
     public void ASnakeAdvancesOneCellEachIntervalAndWrapsAtTheEdge()
     {
         SnakeController alice = StartMatch()[0];
+        Application.targetFrameRate = 30;
         Steer(alice, Vector2.right, 1);
         Assert.Equal(new Vector2[] { new(15, 0), new(14, 0), new(13, 0) }, Pieces(alice));
 
         alice.snakePieces[0].transform.position = new Vector2(80, 0);
         Steer(alice, Vector2.right, 0.25f);
         Assert.Equal(new Vector2(-80, 0), Pieces(alice)[0]);
+
+        // Ticks the buffers can't hold
+        Command(alice, "CmdOnClientInput", new InputPayload { tick = -1 });
+        Step(0.1f);
+        Assert.False(Has(output, "Exception"));
+        Command(alice, "CmdOnClientInput", new InputPayload { tick = int.MaxValue });
+        Step(0.1f);
+        Assert.InRange(alice.currentTick, 0, 2000);
     }
 
     [Fact]

@@ -1,16 +1,11 @@
 // Stand-in for the Mirror networking library: one dedicated server and its clients over TCP, a line of JSON a message.
 // The weaver (stubs/Weaver) makes [Command] and [ClientRpc] methods call NetworkBehaviour.CallRemote first.
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Threading;
 using UnityEngine;
 
 namespace Mirror;

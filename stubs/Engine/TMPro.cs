@@ -1,5 +1,4 @@
 // Stand-in for TextMeshPro: a text prints to the console when it changes, in place of the renderer.
-using System;
 using UnityEngine;
 
 namespace TMPro;

@@ -1,15 +1,9 @@
 // Stand-in for the Unity engine: the scene's objects and components, the player loop, vectors, time, input from
 // the console's arrow keys, a 2D overlap test and sounds that print. There is no renderer: texts print instead.
-using System;
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace UnityEngine;
 

@@ -272,7 +272,7 @@ public class NetGameManager : NetworkBehaviour
             RpcProcessed();
         }
 
-        Debug.Log("Processed game, quitting in 10 seconds...");
+        Debug.Log((www.error == null ? "Processed game" : "Finalizing failed: " + www.error) + ", quitting in 10 seconds...");
 
         yield return new WaitForSeconds(10f);
 

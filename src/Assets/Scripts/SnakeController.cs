@@ -119,7 +119,7 @@ public class SnakeController : NetworkBehaviour
     void RpcAddSnakePiece(NetworkIdentity netId)
     {
         SnakePiece piece = netId.GetComponent<SnakePiece>();
-        if(piece != null)
+        if(piece != null && !isServer)
         {
             snakePieces.Add(piece);
         }
@@ -134,6 +134,7 @@ public class SnakeController : NetworkBehaviour
             timer -= minTimeBetweenTicks;
             if(isServer)
             {
+                if(isLocalPlayer) OnClientInput(new InputPayload { tick = currentTick, direction = curDirection });
                 HandleTick();
             }
             else if(isLocalPlayer)
@@ -210,6 +211,7 @@ public class SnakeController : NetworkBehaviour
     [Command]
     void CmdOnClientInput(InputPayload input)
     {
+        if (input.tick < 0 || input.tick > currentTick + BUFFER_SIZE) return;
         inputQueue.Enqueue(input);
         
         // Process any inputs that are in the past
@@ -422,7 +424,7 @@ public class SnakeController : NetworkBehaviour
     {
         if (moveTimer > 0)
         {
-            moveTimer -= Time.deltaTime;
+            moveTimer -= minTimeBetweenTicks;
         }
         else if(snakePieces.Count > 0)
         {
