@@ -7,8 +7,8 @@ using Random = UnityEngine.Random;
 
 public class SnakeController : NetworkBehaviour
 {
-    StatePayload[] stateBuffer = new StatePayload[2048];
-    InputPayload[] inputBuffer = new InputPayload[2048];
+    StatePayload[] stateBuffer = new StatePayload[BUFFER_SIZE];
+    InputPayload[] inputBuffer = new InputPayload[BUFFER_SIZE];
     Queue<InputPayload> inputQueue = new();
     
     public Vector2 startOffset = new Vector3(-10, -10);
