@@ -106,19 +106,19 @@ public class SnakeController : NetworkBehaviour
             GameObject piece = Instantiate(snakePiecePrefab, spawnPos, Quaternion.identity);
             NetworkServer.Spawn(piece);
             
-            SnakePiece piece_ = piece.GetComponent<SnakePiece>();
-            piece_.userId = userId;
-            snakePieces.Add(piece_);
-            RpcAddSnakePiece(piece_.netIdentity);
+            SnakePiece snakePiece = piece.GetComponent<SnakePiece>();
+            snakePiece.userId = userId;
+            snakePieces.Add(snakePiece);
+            RpcAddSnakePiece(snakePiece.netIdentity);
         }
         isKickstarted = true;
         isDead = false;
     }
     
     [ClientRpc]
-    void RpcAddSnakePiece(NetworkIdentity netId)
+    void RpcAddSnakePiece(NetworkIdentity identity)
     {
-        SnakePiece piece = netId.GetComponent<SnakePiece>();
+        SnakePiece piece = identity.GetComponent<SnakePiece>();
         if(piece != null && !isServer)
         {
             snakePieces.Add(piece);
@@ -350,11 +350,11 @@ public class SnakeController : NetworkBehaviour
     void ChangeDir(Vector2 newDir)
     {
         // Only play sound on input, direction change is processed in the Move method
-        changeDir(newDir);
+        SetDir(newDir);
         SFXManager.instance.PlayTurn();
     }
 
-    void changeDir(Vector2 newDir)
+    void SetDir(Vector2 newDir)
     {
         // Prevent moving in the opposite direction
         if (curDirection == -newDir)
@@ -366,7 +366,7 @@ public class SnakeController : NetworkBehaviour
     [Command]
     void CmdChangeDir(Vector2 newDir)
     {
-        changeDir(newDir);
+        SetDir(newDir);
     }
     
     void ProcessInput()
@@ -451,10 +451,10 @@ public class SnakeController : NetworkBehaviour
             // Add new piece
             if(queueNewPiece)
             {
-                GameObject nPiece = Instantiate(snakePiecePrefab, prevPos, Quaternion.identity);
-                NetworkServer.Spawn(nPiece);
+                GameObject newPiece = Instantiate(snakePiecePrefab, prevPos, Quaternion.identity);
+                NetworkServer.Spawn(newPiece);
                 
-                SnakePiece piece = nPiece.GetComponent<SnakePiece>();
+                SnakePiece piece = newPiece.GetComponent<SnakePiece>();
                 piece.userId = userId;
                 
                 snakePieces.Add(piece);
