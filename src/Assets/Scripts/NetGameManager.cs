@@ -116,7 +116,7 @@ public class NetGameManager : NetworkBehaviour
 
     private void SpawnFruit()
     {
-        GameObject fruit = UnityEngine.Object.Instantiate(fruitPrefab, GetRandomPoint(), Quaternion.identity);
+        GameObject fruit = Instantiate(fruitPrefab, GetRandomPoint(), Quaternion.identity);
         NetworkServer.Spawn(fruit);
 
         spawnedFruits.Add(fruit);
@@ -208,9 +208,7 @@ public class NetGameManager : NetworkBehaviour
     {
         if (gameOver) return;
 
-        string _winner = winner == PlayerType.Master ? "1" : "2";
-
-        SetStatusText("Player " + _winner + " wins!");
+        SetStatusText("Player " + (winner == PlayerType.Master ? "1" : "2") + " wins!");
 
         Debug.Log("Game Over " + winner);
         gameOver = true;
