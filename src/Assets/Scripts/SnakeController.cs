@@ -11,9 +11,9 @@ public class SnakeController : NetworkBehaviour
     InputPayload[] inputBuffer = new InputPayload[BUFFER_SIZE];
     Queue<InputPayload> inputQueue = new();
     
-    public Vector2 startOffset = new Vector3(-10, -10);
+    public Vector2 startOffset = new Vector2(-10, -10);
     public float movingInterval = 0.2f;
-    public Vector2 curDirection = new Vector3(1, 0);
+    public Vector2 curDirection = new Vector2(1, 0);
     [SyncVar] public string userId;
     [SyncVar(hook = nameof(OnScoreChange))]
     public int Score;
